@@ -303,6 +303,36 @@ static partial class Art
         Palm(c, 70, H + 10, 300, 40, 0.85);
     }
 
+    /// <summary>
+    /// One dark palm silhouette: a tapering trunk rising height from (x, baseY) with its top
+    /// shifted by lean, and a crown of drooping fronds sized by scale.
+    /// </summary>
+    static void Palm(Canvas c, double x, double baseY, double height, double lean, double scale)
+    {
+        var dark = B("#0A0414");
+        var top = new Point(x + lean, baseY - height);
+        // ствол изогнут: у земли почти вертикален, наклон набирает к верхушке
+        var mid = new Point(x + lean * 0.2, baseY - height * 0.5);
+        double w0 = 9 * scale, w1 = 4 * scale;
+        var trunk = new PathFigure { StartPoint = new Point(x - w0, baseY), IsClosed = true };
+        trunk.Segments.Add(new QuadraticBezierSegment(new Point(mid.X - (w0 + w1) / 2, mid.Y), new Point(top.X - w1, top.Y), true));
+        trunk.Segments.Add(new LineSegment(new Point(top.X + w1, top.Y), true));
+        trunk.Segments.Add(new QuadraticBezierSegment(new Point(mid.X + (w0 + w1) / 2, mid.Y), new Point(x + w0, baseY), true));
+        Add(c, new S.Path { Data = new PathGeometry { Figures = { trunk } }, Fill = dark });
+
+        // крона: листья веером от чуть ниже горизонта слева до того же справа, концы свисают
+        const int fronds = 9;
+        for (int i = 0; i < fronds; i++)
+        {
+            double a = 0.25 - (Math.PI + 0.5) * i / (fronds - 1) + Rnd(-0.1, 0.1);
+            double len = Rnd(110, 150) * scale;
+            double dx = Math.Cos(a) * len, dy = Math.Sin(a) * len;
+            var bend = new Point(top.X + dx * 0.55, top.Y + dy * 0.55 - len * 0.15);
+            var tip = new Point(top.X + dx, top.Y + dy + len * 0.35);
+            Add(c, new S.Path { Data = Leaf(top, bend, tip, Rnd(14, 20) * scale), Fill = dark });
+        }
+    }
+
     static void Haze(Canvas c)
     {
         var g = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(0, 1) };
