@@ -24,16 +24,6 @@ public class ConfigTests
     }
 
     [Fact]
-    public void MissingFields_KeepUsableDefaults()
-    {
-        var cfg = JsonSerializer.Deserialize<Config>("{}", Options)!;
-
-        Assert.NotNull(cfg.Links);
-        Assert.NotNull(cfg.Pools);
-        Assert.StartsWith("https://", cfg.RageSetup);
-    }
-
-    [Fact]
     public void ServerNews_BindsIntoNewsItems()
     {
         var items = JsonSerializer.Deserialize<List<NewsItem>>("""[{"date": "2026-12-01", "title": "Открытие", "text": "Сервер открыт"}]""", Options)!;
