@@ -104,11 +104,10 @@ static class Installer
         File.Delete(DesktopLink);
         File.Delete(StartLink);
         Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
+        if (!silent) MessageBox.Show("Лаунчер Velbero RP удалён.", "Velbero RP");
         // в папке лежит сам запущенный exe — её удаляет cmd, когда процесс завершится
         if (dir != null && Directory.Exists(dir))
             Process.Start(new ProcessStartInfo("cmd.exe", $"/c ping -n 3 localhost > nul & rmdir /s /q \"{dir}\"")
                 { CreateNoWindow = true, UseShellExecute = false, WorkingDirectory = Path.GetTempPath() });
-
-        if (!silent) MessageBox.Show("Лаунчер Velbero RP удалён.", "Velbero RP");
     }
 }
