@@ -168,7 +168,8 @@ public partial class MainWindow : Window
         var dirs = new List<string>();
         try
         {
-            var steam = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam")?.GetValue("SteamPath") as string;
+            using var steamKey = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam");
+            var steam = steamKey?.GetValue("SteamPath") as string;
             if (steam != null)
             {
                 var libs = new List<string> { steam.Replace('/', '\\') };
@@ -198,7 +199,7 @@ public partial class MainWindow : Window
         catch { }
         // на 64-битной Windows значения из Rockstar Games\* лежат в WOW6432Node
         foreach (var rk in new[] { @"SOFTWARE\WOW6432Node\Rockstar Games\Grand Theft Auto V", @"SOFTWARE\WOW6432Node\Rockstar Games\GTAV", @"SOFTWARE\WOW6432Node\Rockstar Games\Grand Theft Auto V Enhanced" })
-            try { if (Registry.LocalMachine.OpenSubKey(rk)?.GetValue("InstallFolder") is string d) dirs.Add(d); }
+            try { using var k = Registry.LocalMachine.OpenSubKey(rk); if (k?.GetValue("InstallFolder") is string d) dirs.Add(d); }
             catch { }
 
         foreach (var d in dirs.Where(x => !string.IsNullOrEmpty(x)))
