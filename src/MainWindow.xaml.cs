@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -293,6 +294,8 @@ public partial class MainWindow : Window
                 }
                 if (got < 20L << 20) throw new Exception("файл установщика повреждён");
             }
+            // подпись проверяется до запуска с правами администратора
+            if (Signer(file) == null) throw new Exception("установщик RAGE:MP без подписи разработчика — запуск отменён");
             SetProgress(0.9);
             PlayLabel.Text = "УСТАНОВКА…";
             Say("Разрешите установку, если Windows спросит");
@@ -326,10 +329,44 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>The subject of the file's Authenticode signer, or null when the file is unsigned or its signature does not verify.</summary>
     static string? Signer(string file)
     {
-        try { return System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(file).Subject; }
+        try { return Trusted(file) ? System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(file).Subject : null; }
         catch { return null; }
+    }
+
+    // WinVerifyTrust: подпись цела и сертификат ведёт к доверенному корню
+    static bool Trusted(string file)
+    {
+        var info = Marshal.AllocHGlobal(Marshal.SizeOf<TrustFile>());
+        Marshal.StructureToPtr(new TrustFile { Size = Marshal.SizeOf<TrustFile>(), Path = file }, info, false);
+        try
+        {
+            // без окон (WTD_UI_NONE), проверяется файл (WTD_CHOICE_FILE), действие WINTRUST_ACTION_GENERIC_VERIFY_V2
+            var data = new TrustData { Size = Marshal.SizeOf<TrustData>(), UiChoice = 2, UnionChoice = 1, File = info };
+            return WinVerifyTrust(IntPtr.Zero, new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"), ref data) == 0;
+        }
+        finally { Marshal.DestroyStructure<TrustFile>(info); Marshal.FreeHGlobal(info); }
+    }
+
+    [DllImport("wintrust.dll")]
+    static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid action, ref TrustData data);
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    struct TrustFile { public int Size; public string Path; public IntPtr Handle, KnownSubject; }
+
+    [StructLayout(LayoutKind.Sequential)]
+    struct TrustData
+    {
+        public int Size;
+        public IntPtr Policy, Sip;
+        public int UiChoice, Revocation, UnionChoice;
+        public IntPtr File;
+        public int StateAction;
+        public IntPtr State, Url;
+        public int ProvFlags, UiContext;
+        public IntPtr SignatureSettings;
     }
 
     async Task LoadRemoteConfig()
@@ -337,7 +374,9 @@ public partial class MainWindow : Window
         try
         {
             using var doc = JsonDocument.Parse(await Http.GetStringAsync($"http://{cfg.Server}:{cfg.StatusPort}/launcher/config"));
-            if (doc.RootElement.TryGetProperty("rageSetup", out var r) && r.GetString() is { } url && url.StartsWith("https://"))
+            // ссылка с сервера меняет только путь: хост остаётся тот, что в launcher.json
+            if (doc.RootElement.TryGetProperty("rageSetup", out var r) && r.GetString() is { } url && url.StartsWith("https://")
+                && Uri.TryCreate(url, UriKind.Absolute, out var ru) && Uri.TryCreate(cfg.RageSetup, UriKind.Absolute, out var own) && ru.Host == own.Host)
                 cfg.RageSetup = url;
             if (doc.RootElement.TryGetProperty("links", out var lk) && lk.ValueKind == JsonValueKind.Object)
                 ShowLinks(lk.EnumerateObject().ToDictionary(x => x.Name, x => x.Value.GetString() ?? ""));
