@@ -419,6 +419,8 @@ public partial class MainWindow : Window
                     }
                 }
                 Log("update " + version + " downloaded");
+                // запускается только обновление, подписанное тем же, кто подписал этот лаунчер
+                if (Signer(tmp) is not { } signer || signer != Signer(Environment.ProcessPath!)) throw new Exception("файл не подписан разработчиком лаунчера");
                 Process.Start(new ProcessStartInfo(tmp, "--setup --silent --dir \"" + AppContext.BaseDirectory.TrimEnd('\\') + "\"") { UseShellExecute = false });
                 Application.Current.Shutdown();
             }
