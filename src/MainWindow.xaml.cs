@@ -47,7 +47,7 @@ public partial class MainWindow : Window
         ArtHost.Child = Art.Build();
         cfg = LoadConfig();
         ServerName.Text = cfg.ServerName;
-        Version.Text = "Лаунчер v" + (typeof(MainWindow).Assembly.GetName().Version?.ToString(3) ?? "2.0.0");
+        Version.Text = "Лаунчер v" + Installer.Version;
         settings = LoadSettings();
         MinimizeAfter.IsChecked = settings.MinimizeAfter;
         ShowLinks(cfg.Links);
@@ -108,7 +108,7 @@ public partial class MainWindow : Window
         catch { }
     }
 
-    void Say(string text, System.Windows.Media.Brush? color = null)
+    void Say(string text, Brush? color = null)
     {
         Status.Text = text;
         Status.Foreground = color ?? (Brush)FindResource("Text3");
@@ -225,7 +225,7 @@ public partial class MainWindow : Window
 
     void PickGta(object s, RoutedEventArgs e)
     {
-        var dlg = new Microsoft.Win32.OpenFolderDialog { Title = "Папка GTA V (там, где GTA5.exe)" };
+        var dlg = new OpenFolderDialog { Title = "Папка GTA V (там, где GTA5.exe)" };
         if (dlg.ShowDialog(this) != true) return;
         if (IsGta(dlg.FolderName))
         {
@@ -253,7 +253,7 @@ public partial class MainWindow : Window
     async Task InstallRage()
     {
         busy = true;
-        PlayButton.Cursor = System.Windows.Input.Cursors.Arrow;
+        PlayButton.Cursor = Cursors.Arrow;
         PlayIcon.Visibility = Visibility.Collapsed;
         PlayLabel.Text = "ЗАГРУЗКА 0%";
         PlayButton.Background = (Brush)new BrushConverter().ConvertFrom("#2A2246")!;
@@ -299,7 +299,7 @@ public partial class MainWindow : Window
             SetProgress(0.9);
             PlayLabel.Text = "УСТАНОВКА…";
             Say("Разрешите установку, если Windows спросит");
-            var p = Process.Start(new ProcessStartInfo(file, "/S /D=C:\\RAGEMP") { UseShellExecute = true, Verb = "runas" })!;
+            var p = Process.Start(new ProcessStartInfo(file, "/S /D=" + RageDefault) { UseShellExecute = true, Verb = "runas" })!;
             await Task.Run(() => p.WaitForExit());
             var exe = Path.Combine(RageDefault, "ragemp_v.exe");
             for (var i = 0; i < 20 && !File.Exists(exe); i++) await Task.Delay(500);
@@ -321,7 +321,7 @@ public partial class MainWindow : Window
         finally
         {
             busy = false;
-            PlayButton.Cursor = System.Windows.Input.Cursors.Hand;
+            PlayButton.Cursor = Cursors.Hand;
             PlayButton.ClearValue(Button.BackgroundProperty);
             PlayButton.Tag = 0d;
             try { File.Delete(file); } catch { }
@@ -452,7 +452,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            var sw = System.Diagnostics.Stopwatch.StartNew();
+            var sw = Stopwatch.StartNew();
             var json = await Http.GetStringAsync($"http://{cfg.Server}:{cfg.StatusPort}/status");
             sw.Stop();
             using var doc = JsonDocument.Parse(json);
