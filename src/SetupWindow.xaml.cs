@@ -2,6 +2,9 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 
 namespace BrivoZa;
@@ -30,15 +33,15 @@ public partial class SetupWindow : Window
         for (int i = 0; i < StepNames.Length; i++)
         {
             var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 16) };
-            var dot = new System.Windows.Controls.Border
+            var dot = new Border
             {
                 Width = 26, Height = 26, CornerRadius = new CornerRadius(13), BorderThickness = new Thickness(1.5),
-                Child = new System.Windows.Controls.TextBlock { Text = (i + 1).ToString(), FontSize = 12, FontWeight = FontWeights.Bold,
-                    HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center },
+                Child = new TextBlock { Text = (i + 1).ToString(), FontSize = 12, FontWeight = FontWeights.Bold,
+                    HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
             };
             row.Children.Add(dot);
-            row.Children.Add(new System.Windows.Controls.TextBlock { Text = StepNames[i], FontSize = 14, Margin = new Thickness(12, 0, 0, 0),
-                VerticalAlignment = System.Windows.VerticalAlignment.Center });
+            row.Children.Add(new TextBlock { Text = StepNames[i], FontSize = 14, Margin = new Thickness(12, 0, 0, 0),
+                VerticalAlignment = VerticalAlignment.Center });
             Steps.Children.Add(row);
         }
 
@@ -68,11 +71,11 @@ public partial class SetupWindow : Window
 
                 // At 96 DPI one pixel equals one device-independent unit, so the PNG has the
                 // window's exact size.
-                var bmp = new System.Windows.Media.Imaging.RenderTargetBitmap(
-                    (int)ActualWidth, (int)ActualHeight, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+                var bmp = new RenderTargetBitmap(
+                    (int)ActualWidth, (int)ActualHeight, 96, 96, PixelFormats.Pbgra32);
                 bmp.Render(this);
-                var enc = new System.Windows.Media.Imaging.PngBitmapEncoder();
-                enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bmp));
+                var enc = new PngBitmapEncoder();
+                enc.Frames.Add(BitmapFrame.Create(bmp));
                 using (var fout = File.Create(a[i + 1]))
                     enc.Save(fout);
 
@@ -91,14 +94,14 @@ public partial class SetupWindow : Window
             if (i == p)
             {
                 pages[i].Opacity = 0;
-                pages[i].RenderTransform = new System.Windows.Media.TranslateTransform(18, 0);
+                pages[i].RenderTransform = new TranslateTransform(18, 0);
                 pages[i].BeginAnimation(UIElement.OpacityProperty,
-                    new System.Windows.Media.Animation.DoubleAnimation(1, TimeSpan.FromMilliseconds(320))
-                    { EasingFunction = new System.Windows.Media.Animation.CubicEase() });
-                (pages[i].RenderTransform as System.Windows.Media.TranslateTransform)!.BeginAnimation(
-                    System.Windows.Media.TranslateTransform.XProperty,
-                    new System.Windows.Media.Animation.DoubleAnimation(0, TimeSpan.FromMilliseconds(380))
-                    { EasingFunction = new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut } });
+                    new DoubleAnimation(1, TimeSpan.FromMilliseconds(320))
+                    { EasingFunction = new CubicEase() });
+                (pages[i].RenderTransform as TranslateTransform)!.BeginAnimation(
+                    TranslateTransform.XProperty,
+                    new DoubleAnimation(0, TimeSpan.FromMilliseconds(380))
+                    { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } });
             }
         }
 
@@ -106,23 +109,23 @@ public partial class SetupWindow : Window
         for (int i = 0; i < Steps.Children.Count; i++)
         {
             var row = (StackPanel)Steps.Children[i];
-            var dot = (System.Windows.Controls.Border)row.Children[0];
-            var label = (System.Windows.Controls.TextBlock)row.Children[1];
-            var num = (System.Windows.Controls.TextBlock)dot.Child;
+            var dot = (Border)row.Children[0];
+            var label = (TextBlock)row.Children[1];
+            var num = (TextBlock)dot.Child;
             bool done = i < p, cur = i == p;
-            dot.Background = done ? (System.Windows.Media.Brush)FindResource("Accent")
-                : cur ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(48, 123, 97, 255))
-                : System.Windows.Media.Brushes.Transparent;
-            dot.BorderBrush = done || cur ? (System.Windows.Media.Brush)FindResource("Accent") : (System.Windows.Media.Brush)FindResource("LineStrong");
+            dot.Background = done ? (Brush)FindResource("Accent")
+                : cur ? new SolidColorBrush(Color.FromArgb(48, 123, 97, 255))
+                : Brushes.Transparent;
+            dot.BorderBrush = done || cur ? (Brush)FindResource("Accent") : (Brush)FindResource("LineStrong");
             num.Text = done ? "✓" : (i + 1).ToString();
-            num.Foreground = done ? System.Windows.Media.Brushes.White : cur ? System.Windows.Media.Brushes.White : (System.Windows.Media.Brush)FindResource("Text3");
-            label.Foreground = cur ? System.Windows.Media.Brushes.White : done ? (System.Windows.Media.Brush)FindResource("Text2") : (System.Windows.Media.Brush)FindResource("Text3");
+            num.Foreground = done || cur ? Brushes.White : (Brush)FindResource("Text3");
+            label.Foreground = cur ? Brushes.White : done ? (Brush)FindResource("Text2") : (Brush)FindResource("Text3");
             label.FontWeight = cur ? FontWeights.SemiBold : FontWeights.Normal;
         }
 
         // Pages 0–3 read "ШАГ p+1 ИЗ 4", so p = 3 gives "ШАГ 4 ИЗ 4". Page 4 gets the finished
         // caption instead.
-        Caption.Text = p < 4 ? $"ШАГ {Math.Min(p + 1, 4)} ИЗ 4" : "УСТАНОВКА ЗАВЕРШЕНА";
+        Caption.Text = p < 4 ? $"ШАГ {p + 1} ИЗ 4" : "УСТАНОВКА ЗАВЕРШЕНА";
         // Clears any old error on every page change. After a failure, Next must therefore set
         // ErrorText after calling Show(2).
         ErrorText.Text = "";
@@ -144,16 +147,16 @@ public partial class SetupWindow : Window
         if (page == 1) NextBtn.IsEnabled = Accept.IsChecked == true;
     }
 
-    void FolderChanged(object? s, System.Windows.Controls.TextChangedEventArgs? e)
+    void FolderChanged(object? s, TextChangedEventArgs? e)
     {
         string f = Folder.Text.Trim();
         try
         {
             // Throws on malformed input; the catch then shows the hint instead of the free space.
             string root = Path.GetPathRoot(Path.GetFullPath(f))!;
-            long gb = new DriveInfo(root).AvailableFreeSpace;
+            long free = new DriveInfo(root).AvailableFreeSpace;
             // Bytes are shown as GB with one decimal, so 53687091200 bytes reads "50.0 ГБ".
-            SpaceText.Text = $"Нужно около 200 МБ · свободно на диске {root.TrimEnd('\\')}: {gb / 1024.0 / 1024 / 1024:0.0} ГБ";
+            SpaceText.Text = $"Нужно около 200 МБ · свободно на диске {root.TrimEnd('\\')}: {free / 1024.0 / 1024 / 1024:0.0} ГБ";
         }
         catch { SpaceText.Text = "Укажите полный путь к папке, например C:\\Games\\Velbero RP"; }
     }
@@ -203,7 +206,7 @@ public partial class SetupWindow : Window
         {
             WorkText.Text = v.Item2;
             Bar.BeginAnimation(FrameworkElement.WidthProperty,
-                new System.Windows.Media.Animation.DoubleAnimation(((FrameworkElement)Bar.Parent).ActualWidth * v.Item1, TimeSpan.FromMilliseconds(260)));
+                new DoubleAnimation(((FrameworkElement)Bar.Parent).ActualWidth * v.Item1, TimeSpan.FromMilliseconds(260)));
         });
         // Checkbox values are read here on the UI thread. The worker in Task.Run must not access
         // WPF controls.
