@@ -19,7 +19,7 @@ public partial class App : Application
 
         // Returns the value following a flag, or null when the flag is absent or is the last
         // argument.
-        string Arg(string name)
+        string? Arg(string name)
         {
             int i = Array.IndexOf(args, name);
             if (i < 0 || i + 1 >= args.Length) return null;

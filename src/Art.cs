@@ -162,7 +162,7 @@ static partial class Art
                 // Normalised distance from x = 560, so the height factor 1.6 - 1.4 d falls off
                 // toward the edges, e.g. about 1.13 at x = 0.
                 double distFromCenter = Math.Abs(x - 560) / W;
-                double h = ((layer == 0 ? Rnd(30, 120) : Rnd(18, 80)))
+                double h = (layer == 0 ? Rnd(30, 120) : Rnd(18, 80))
                            * (1.6 - distFromCenter * 1.4) * shrink;
                 // taller landmarks, like blocky silhouettes near the middle
                 if (layer == 1 && x > 470 && x < 640 && R.NextDouble() < 0.5) h *= 2.2;
