@@ -35,8 +35,8 @@ public partial class MainWindow : Window
     bool enhancedOnly;
 
     const string RageDefault = @"C:\RAGEMP";
-    const string Tri = "M0,0 L13,8 L0,16 Z";
-    const string Down = "M5,0 H9 V8 H13 L7,15 L1,8 H5 Z M0,17 H14 V19 H0 Z";
+    const string PlayGlyph = "M0,0 L13,8 L0,16 Z";
+    const string DownloadGlyph = "M5,0 H9 V8 H13 L7,15 L1,8 H5 Z M0,17 H14 V19 H0 Z";
     bool busy;
 
     enum Need { None, Rage, Gta }
@@ -139,7 +139,7 @@ public partial class MainWindow : Window
         need = !rage ? Need.Rage : !gta ? Need.Gta : Need.None;
         if (busy) return;
         PlayLabel.Text = need == Need.Rage ? "УСТАНОВИТЬ" : need == Need.Gta ? "УКАЗАТЬ GTA V" : "ИГРАТЬ";
-        PlayIcon.Data = Geometry.Parse(need == Need.Rage ? Down : Tri);
+        PlayIcon.Data = Geometry.Parse(need == Need.Rage ? DownloadGlyph : PlayGlyph);
         PlayIcon.Visibility = need == Need.Gta ? Visibility.Collapsed : Visibility.Visible;
         Stores.Visibility = gta ? Visibility.Collapsed : Visibility.Visible;
         StoresTitle.Text = enhancedOnly ? "НУЖНА GTA V LEGACY" : "GTA V НЕ НАЙДЕНА";
@@ -147,7 +147,7 @@ public partial class MainWindow : Window
 
     bool FindRage()
     {
-        if (Fresh) return (ragePath = null) != null;
+        if (Fresh) { ragePath = null; return false; }
         if (ragePath != null && File.Exists(Path.Combine(ragePath, "ragemp_v.exe"))) return true;
         if (File.Exists(Path.Combine(RageDefault, "ragemp_v.exe")))
         {
@@ -163,7 +163,7 @@ public partial class MainWindow : Window
     bool FindGta()
     {
         enhancedOnly = false;
-        if (Fresh) return (gtaPath = null) != null;
+        if (Fresh) { gtaPath = null; return false; }
         if (IsGta(gtaPath)) return true;
 
         var dirs = new List<string>();
